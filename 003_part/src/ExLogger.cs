@@ -13,7 +13,12 @@ namespace ExLogger
         ERROR      = 0,
         WARNING    = 1,
         TRANSACTION= 2,
-        TRACE      = 3
+        TRACE      = 3,
+        CRITICAL   = ERROR,
+        eError     = ERROR,
+        INFORMATION= TRANSACTION,
+        DEBUG      = TRACE,
+        eDebug     = TRACE
     }
 
     public sealed class Logger
@@ -31,7 +36,7 @@ namespace ExLogger
         {
             AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(AssemblyResolver);
 
-            if (uihelper != null)
+            if (uihelper != null && System.Runtime.InteropServices.Marshal.IsComObject(uihelper))
             {
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(uihelper);
             }
