@@ -43,7 +43,8 @@ namespace FenteTra
                 }
             }
 
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(stream);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(stream))
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(stream);
         }
 
         public void Stream_AdaptorToMailItem(ExWrapper wrapper, MailItem mailItem)
@@ -58,7 +59,8 @@ namespace FenteTra
                 }
             }
 
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(stream);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(stream))
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(stream);
         }
 
         public void StreamSourceToTarget(Stream stmSource, Stream stmTarget)

@@ -90,7 +90,8 @@ namespace FenteTra
             {
                 wrapper.CountQueuedMessage(-1);
                 wrapper.Complete();
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(wrapper);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(wrapper))
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(wrapper);
                 oParms.Context.Complete();
             }
         }
@@ -278,7 +279,8 @@ namespace FenteTra
             {
                 wrapper.CountQueuedMessage(-1);
                 wrapper.Complete();
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(wrapper);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(wrapper))
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(wrapper);
                 oParms.Context.Complete();
             }
         }
@@ -353,10 +355,11 @@ namespace FenteTra
                             tempFileAdaptor.Close();
                         }
 
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(comStream);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(comStream))
+                            System.Runtime.InteropServices.Marshal.ReleaseComObject(comStream);
                     }
 
-                    string emlFile = replayDirPath + "\\" + Guid.NewGuid().ToString("N") + ".eml";
+                    string emlFile = Path.Combine(replayDirPath, Guid.NewGuid().ToString("N") + ".eml");
                     File.Move(tempFile, emlFile);
 
                     helper.Logger.Log(LogLevel.INFORMATION, "Email created as :{0}", emlFile);

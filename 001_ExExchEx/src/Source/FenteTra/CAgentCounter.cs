@@ -1,6 +1,6 @@
 using System.Threading;
 using ExAdaptorLib;
-using Melmeto;
+using Exclaimer;
 
 
 namespace FenteTra
@@ -44,7 +44,8 @@ namespace FenteTra
                     wrapper.ReleaseMelmetoSinks();
                 }
                 wrapper.Complete();
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(wrapper);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(wrapper))
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(wrapper);
             }
         }
     }

@@ -357,7 +357,7 @@ namespace FenteTra
         {
             if (args.Name.Contains("Melmeto"))
             {
-                string installPath = Melmeto.Utilities.GetMelmetoInstallDirectory();
+                string installPath = Utilities.GetMelmetoInstallDirectory();
                 return Assembly.LoadFrom(Path.Combine(installPath, args.Name.Split(',')[0] + ".dll"));
             }
 
