@@ -13,12 +13,7 @@ namespace ExLogger
         ERROR      = 0,
         WARNING    = 1,
         TRANSACTION= 2,
-        TRACE      = 3,
-        CRITICAL   = ERROR,
-        eError     = ERROR,
-        INFORMATION= TRANSACTION,
-        DEBUG      = TRACE,
-        eDebug     = TRACE
+        TRACE      = 3
     }
 
     public sealed class Logger

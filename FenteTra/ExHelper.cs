@@ -79,7 +79,7 @@ namespace FenteTra
 
         public void AddEnvelopeCorrespondents( MailItem mailItem, ExWrapper wrapper )
         {
-            Logger.Log(LogLevel.INFORMATION, "AddEnvelopeCorrespondents {0}", m_Cookie);
+            Logger.Log(LogLevel.TRANSACTION, "AddEnvelopeCorrespondents {0}", m_Cookie);
 
             StringBuilder sbRecipients = new StringBuilder();
             foreach (EnvelopeRecipient recip in mailItem.Recipients)
@@ -97,10 +97,10 @@ namespace FenteTra
 
         public void SetEnvelopeCorrespondents(ExWrapper wrapper, MailItem mailItem, Dictionary<string, DsnTypeRequested> colRecips)
         {
-            Logger.Log(LogLevel.INFORMATION, "SetEnvelopeCorrespondents {0}", m_Cookie);
+            Logger.Log(LogLevel.TRANSACTION, "SetEnvelopeCorrespondents {0}", m_Cookie);
             wrapper.GetEnvelopeData();
             string recips = wrapper.EnvelopeRecipients; 
-            Logger.Log(LogLevel.INFORMATION, "SetEnvelopeCorrespondents to {0}", recips);
+            Logger.Log(LogLevel.TRANSACTION, "SetEnvelopeCorrespondents to {0}", recips);
 
             recips = recips.Replace(',', ';');  //convert any comma delimeters to semicolon so all recip delimeters are semicolons
             string[] Recipients = recips.Split(new Char[] { ';' });
@@ -123,7 +123,7 @@ namespace FenteTra
 
             foreach (RoutingAddress rem in RemoveItems)
             {
-                Logger.Log(LogLevel.INFORMATION, "SetEnvelopeCorrespondents: Remove {0}", rem.ToString());
+                Logger.Log(LogLevel.TRANSACTION, "SetEnvelopeCorrespondents: Remove {0}", rem.ToString());
                 mailItem.Recipients.Remove(rem);
             }
 
@@ -132,7 +132,7 @@ namespace FenteTra
             {
                 if (false == mailItem.Recipients.Contains(addr))
                 {
-                    Logger.Log(LogLevel.INFORMATION, "SetEnvelopeCorrespondents: Add {0}", addr.ToString());
+                    Logger.Log(LogLevel.TRANSACTION, "SetEnvelopeCorrespondents: Add {0}", addr.ToString());
                                        
                     mailItem.Recipients.Add(addr);
 
@@ -144,7 +144,7 @@ namespace FenteTra
                 }
             }
 
-            Logger.Log(LogLevel.INFORMATION, "SetEnvelopeCorrespondents: From {0}", wrapper.EnvelopeSender);
+            Logger.Log(LogLevel.TRANSACTION, "SetEnvelopeCorrespondents: From {0}", wrapper.EnvelopeSender);
             mailItem.FromAddress = new RoutingAddress(wrapper.EnvelopeSender);
         }
 
@@ -154,7 +154,7 @@ namespace FenteTra
 
         public void CustomProperties_MailItemToAdaptor(MailItem mail, ExWrapper adaptor)
         {
-            Logger.Log(LogLevel.INFORMATION, "CustomProperties_FromMailItemHeadersToAdaptorProps {0}", m_Cookie);
+            Logger.Log(LogLevel.TRANSACTION, "CustomProperties_FromMailItemHeadersToAdaptorProps {0}", m_Cookie);
 
             if (null == mail) return;
 
@@ -169,13 +169,13 @@ namespace FenteTra
             }
             catch (Exception ex)
             {
-                Logger.Log(LogLevel.CRITICAL, "EXCEPTION: CustomProperties_FromMailItemHeadersToAdaptorProps :{0}", ex);
+                Logger.Log(LogLevel.ERROR, "EXCEPTION: CustomProperties_FromMailItemHeadersToAdaptorProps :{0}", ex);
             }
         }
 
         public void CustomProperties_AdaptorToMailItem(ExWrapper adaptor, MailItem mailItem)
         {
-            Logger.Log(LogLevel.INFORMATION, "CustomProperties_FromAdaptorPropsToMailItemHeaders {0}", m_Cookie);
+            Logger.Log(LogLevel.TRANSACTION, "CustomProperties_FromAdaptorPropsToMailItemHeaders {0}", m_Cookie);
 
             if (null == mailItem || null == mailItem.Message )
             {
@@ -197,13 +197,13 @@ namespace FenteTra
             }
             catch (Exception ex)
             {
-                Logger.Log(LogLevel.CRITICAL, "EXCEPTION: CustomProperties_FromAdaptorPropsToMailItemHeaders {0}", ex );
+                Logger.Log(LogLevel.ERROR, "EXCEPTION: CustomProperties_FromAdaptorPropsToMailItemHeaders {0}", ex );
             }
         }
 
         protected ArrayList GetCustomPropertiesFromAdaptor(ExWrapper adaptor)
         {
-            Logger.Log(LogLevel.INFORMATION, "GetCustomPropertiesFromAdaptor {0}", m_Cookie);
+            Logger.Log(LogLevel.TRANSACTION, "GetCustomPropertiesFromAdaptor {0}", m_Cookie);
             ArrayList props = new ArrayList();
 
             uint UCount = adaptor.GetNumCustomProps();
@@ -219,7 +219,7 @@ namespace FenteTra
 
         protected Header[] GetCustomPropertiesFromMailItem(MailItem mailItem)
         {
-            Logger.Log(LogLevel.INFORMATION, "GetCustomPropertiesFromMailItem {0}", m_Cookie);
+            Logger.Log(LogLevel.TRANSACTION, "GetCustomPropertiesFromMailItem {0}", m_Cookie);
 
             HeaderList hlist = mailItem.Message.RootPart.Headers;
             Header[] headers = hlist.FindAll(custHeaderName);
@@ -228,7 +228,7 @@ namespace FenteTra
 
         public void StripCustomPropertyHeadersFromMailItem(MailItem mailItem)
         {
-            Logger.Log(LogLevel.INFORMATION, "StripCustomPropertyHeadersFromMailItem {0}", m_Cookie);
+            Logger.Log(LogLevel.TRANSACTION, "StripCustomPropertyHeadersFromMailItem {0}", m_Cookie);
 
             HeaderList hlist = mailItem.Message.RootPart.Headers;
 

@@ -40,7 +40,7 @@ namespace FenteTra
                 foreach (EnvelopeRecipient e in oParms.Args.MailItem.Recipients)
                 {
                     dicRecips.Add(e.Address.ToString().ToLower(), e.RequestedReports);
-                    logger.Log(LogLevel.INFORMATION, "Envelope Recipient: " + e.Address.ToString() + " (DSN:" + e.RequestedReports.ToString() + ")");
+                    logger.Log(LogLevel.TRANSACTION, "Envelope Recipient: " + e.Address.ToString() + " (DSN:" + e.RequestedReports.ToString() + ")");
                 }
 
                 helper.CustomProperties_MailItemToAdaptor(oParms.Args.MailItem, wrapper);
@@ -58,12 +58,12 @@ namespace FenteTra
                 
                 wrapper.Execute();
 
-                logger.Log(LogLevel.INFORMATION, "MelmetoSubmittedHandler Execute() complete, Cookie :{0}", oParms.Cookie);
+                logger.Log(LogLevel.TRANSACTION, "MelmetoSubmittedHandler Execute() complete, Cookie :{0}", oParms.Cookie);
 
                 if (wrapper.MessageAborted() == 1)
                 {
                     (oParms.Source as QueuedMessageEventSource).Delete();
-                    logger.Log(LogLevel.DEBUG, "Message aborted by MelmetoSubmittedHandler() Cookie :{0}", oParms.Cookie);
+                    logger.Log(LogLevel.TRACE, "Message aborted by MelmetoSubmittedHandler() Cookie :{0}", oParms.Cookie);
                 }
                 else
                 {   
@@ -84,7 +84,7 @@ namespace FenteTra
             }
             catch (Exception ex)
             {
-                logger.Log(LogLevel.CRITICAL, "EXCEPTION: MelmetoSubmittedHandler Cookie :{0} Error:{1}", oParms.Cookie, ex.ToString());
+                logger.Log(LogLevel.ERROR, "EXCEPTION: MelmetoSubmittedHandler Cookie :{0} Error:{1}", oParms.Cookie, ex.ToString());
             }
             finally
             {
@@ -233,7 +233,7 @@ namespace FenteTra
                 foreach (EnvelopeRecipient e in oParms.Args.MailItem.Recipients)
                 {
                     string dbg = "Envelope Recipient: " + e.Address.ToString();
-                    logger.Log(LogLevel.INFORMATION, dbg );
+                    logger.Log(LogLevel.TRANSACTION, dbg );
                 }            
 
                 helper.CustomProperties_MailItemToAdaptor(oParms.Args.MailItem, wrapper);
@@ -250,14 +250,14 @@ namespace FenteTra
                 
                 wrapper.Execute();
 
-                logger.Log(LogLevel.INFORMATION, "MelmetoRoutingHandler Execute() complete, magick cookie {0}", oParms.Cookie);
+                logger.Log(LogLevel.TRANSACTION, "MelmetoRoutingHandler Execute() complete, magick cookie {0}", oParms.Cookie);
 
                 if (wrapper.MessageAborted() == 1)
                 {
                     (oParms.Source as QueuedMessageEventSource).Delete();
                     StringBuilder dbgSB = new StringBuilder();
                     dbgSB.AppendFormat("Message aborted by MelmetoRoutingHandler() Cookie :{0}", oParms.Cookie);
-                    logger.Log(LogLevel.DEBUG, dbgSB.ToString());
+                    logger.Log(LogLevel.TRACE, dbgSB.ToString());
                 }
                 else
                 {                    
@@ -273,7 +273,7 @@ namespace FenteTra
             }
             catch (Exception ex)
             {
-                logger.Log(LogLevel.CRITICAL, "EXCEPTION: MelmetoRoutingHandler Cookie :{0} Error :{1}", oParms.Cookie, ex.ToString());
+                logger.Log(LogLevel.ERROR, "EXCEPTION: MelmetoRoutingHandler Cookie :{0} Error :{1}", oParms.Cookie, ex.ToString());
             }
             finally
             {
@@ -298,13 +298,13 @@ namespace FenteTra
             try
             {
                 int iCountEmails = adaptor.GetResultsCount();
-                helper.Logger.Log(LogLevel.INFORMATION, "SendGeneratedEmails()  emails to send :{0}", iCountEmails);
+                helper.Logger.Log(LogLevel.TRANSACTION, "SendGeneratedEmails()  emails to send :{0}", iCountEmails);
                 if (0 == iCountEmails) return;
 
                 var registrar = new MelmetoRegistrar();
                 var replayDirPath = registrar.GetReplayDirectoryPath();
 
-                helper.Logger.Log(LogLevel.INFORMATION, "Got Replay Directory : {0}", replayDirPath);   
+                helper.Logger.Log(LogLevel.TRANSACTION, "Got Replay Directory : {0}", replayDirPath);   
              
                 int bytesRead = 1;
                 byte[] buffer = new byte[4096];
@@ -321,7 +321,7 @@ namespace FenteTra
                     
                     if (0 == fromAddress.Length || 0 == recipients.Length)
                     {
-                        helper.Logger.Log(LogLevel.CRITICAL, "SendGeneratedEmails() generating an invalid email. x-sender or x-receiver empty");
+                        helper.Logger.Log(LogLevel.ERROR, "SendGeneratedEmails() generating an invalid email. x-sender or x-receiver empty");
                     }
 
                     string receivedLine = ("Received: EMU");
@@ -362,12 +362,12 @@ namespace FenteTra
                     string emlFile = Path.Combine(replayDirPath, Guid.NewGuid().ToString("N") + ".eml");
                     File.Move(tempFile, emlFile);
 
-                    helper.Logger.Log(LogLevel.INFORMATION, "Email created as :{0}", emlFile);
+                    helper.Logger.Log(LogLevel.TRANSACTION, "Email created as :{0}", emlFile);
                 }
             }
             catch (Exception e)
             {
-                helper.Logger.Log(LogLevel.CRITICAL, "EXCEPTION: SendGeneratedEmails :{0}", e.ToString());
+                helper.Logger.Log(LogLevel.ERROR, "EXCEPTION: SendGeneratedEmails :{0}", e.ToString());
             }
         }
         

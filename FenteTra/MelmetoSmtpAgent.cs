@@ -73,7 +73,7 @@ namespace FenteTra
                 ReceiveCommandEventSource source,
                 HeloCommandEventArgs eventArg)
         {
-            m_Log.Log(LogLevel.eDebug, "MelmetoSmtpAgent.HeloEventHandler Cookie :{0}", m_Cookie);
+            m_Log.Log(LogLevel.TRACE, "MelmetoSmtpAgent.HeloEventHandler Cookie :{0}", m_Cookie);
             try
             {
                 string cmd = "helo ";
@@ -106,14 +106,14 @@ namespace FenteTra
             }
             catch (Exception ex)
             {
-                m_Log.Log(LogLevel.eError, "EXCEPTION: HeloEventHandler Cookie :{0} Error:{1}", m_Cookie, ex.ToString());
+                m_Log.Log(LogLevel.ERROR, "EXCEPTION: HeloEventHandler Cookie :{0} Error:{1}", m_Cookie, ex.ToString());
             }
         }
         private void EhloEventHandler(
                 ReceiveCommandEventSource source,
                 EhloCommandEventArgs eventArg)
         {
-            m_Log.Log(LogLevel.eDebug, "MelmetoSmtpAgent.EhloEventHandler Cookie :{0}", m_Cookie);
+            m_Log.Log(LogLevel.TRACE, "MelmetoSmtpAgent.EhloEventHandler Cookie :{0}", m_Cookie);
             try
             {
                 string cmd = "ehlo ";
@@ -147,14 +147,14 @@ namespace FenteTra
             }
             catch (Exception ex)
             {
-                m_Log.Log(LogLevel.eError, "EXCEPTION: EhloEventHandler Cookie:{0} Error:{1}", m_Cookie, ex.ToString());
+                m_Log.Log(LogLevel.ERROR, "EXCEPTION: EhloEventHandler Cookie:{0} Error:{1}", m_Cookie, ex.ToString());
             }
         }
         private void MailEventHandler(
                 ReceiveCommandEventSource source,
                 MailCommandEventArgs eventArg)
         {
-            m_Log.Log(LogLevel.eDebug, "MelmetoSmtpAgent.MailEventHandler Cookie :{0}", m_Cookie);
+            m_Log.Log(LogLevel.TRACE, "MelmetoSmtpAgent.MailEventHandler Cookie :{0}", m_Cookie);
             try
             {
                 m_Adaptor.FlushMessage();
@@ -188,7 +188,7 @@ namespace FenteTra
             }
             catch (Exception ex)
             {
-                m_Log.Log(LogLevel.eError, "EXCEPTION: MailEventHandler Cookie :{0} Error :{1}", m_Cookie, ex.ToString());
+                m_Log.Log(LogLevel.ERROR, "EXCEPTION: MailEventHandler Cookie :{0} Error :{1}", m_Cookie, ex.ToString());
             }
         }
         
@@ -196,7 +196,7 @@ namespace FenteTra
                 ReceiveCommandEventSource source,
                 RcptCommandEventArgs eventArg)
         {
-            m_Log.Log(LogLevel.eDebug, "MelmetoSmtpAgent.RcptEventHandler Cookie :{0}", m_Cookie);
+            m_Log.Log(LogLevel.TRACE, "MelmetoSmtpAgent.RcptEventHandler Cookie :{0}", m_Cookie);
             try
             {
                 string cmd = "rcpt ";
@@ -232,7 +232,7 @@ namespace FenteTra
             }
             catch (Exception ex)
             {
-                m_Log.Log(LogLevel.eError, "EXCEPTION: RcptEventHandler Cookie :{0} Error :{1}", m_Cookie, ex.ToString());
+                m_Log.Log(LogLevel.ERROR, "EXCEPTION: RcptEventHandler Cookie :{0} Error :{1}", m_Cookie, ex.ToString());
             }
         }
         
@@ -240,7 +240,7 @@ namespace FenteTra
                 ReceiveCommandEventSource source,
                 DataCommandEventArgs eventArg)
         {
-            m_Log.Log(LogLevel.eDebug, "MelmetoSmtpAgent.DataEventHandler Cookie :{0}", m_Cookie);
+            m_Log.Log(LogLevel.TRACE, "MelmetoSmtpAgent.DataEventHandler Cookie :{0}", m_Cookie);
             try
             {
                 string cmd = "bdat ";
@@ -272,7 +272,7 @@ namespace FenteTra
             }
             catch (Exception ex)
             {
-                m_Log.Log(LogLevel.eError, "EXCEPTION: DataEventHandler Cookie:{0} Error :{1}", m_Cookie, ex.ToString());
+                m_Log.Log(LogLevel.ERROR, "EXCEPTION: DataEventHandler Cookie:{0} Error :{1}", m_Cookie, ex.ToString());
             }
         }
 
@@ -280,7 +280,7 @@ namespace FenteTra
                 ReceiveMessageEventSource source,
                 EndOfDataEventArgs eventArg)
         {
-            m_Log.Log(LogLevel.eDebug, "MelmetoSmtpAgent.EndDataEventHandler Cookie :{0}", m_Cookie);
+            m_Log.Log(LogLevel.TRACE, "MelmetoSmtpAgent.EndDataEventHandler Cookie :{0}", m_Cookie);
             try
             {
                 ExHelper eh = new ExHelper(m_Cookie, m_Log);
@@ -323,7 +323,7 @@ namespace FenteTra
             }
             catch (Exception ex)
             {
-                m_Log.Log(LogLevel.eError, "EXCEPTION: EndDataEventHandler Cookie :{0} Error :{1}", m_Cookie, ex.ToString());
+                m_Log.Log(LogLevel.ERROR, "EXCEPTION: EndDataEventHandler Cookie :{0} Error :{1}", m_Cookie, ex.ToString());
             }
         }
         
@@ -331,7 +331,7 @@ namespace FenteTra
                 DisconnectEventSource source,
                 DisconnectEventArgs eventArg)
         {
-            m_Log.Log(LogLevel.eDebug, "MelmetoSmtpAgent.QuitEventHandler Cookie :{0}", m_Cookie);
+            m_Log.Log(LogLevel.TRACE, "MelmetoSmtpAgent.QuitEventHandler Cookie :{0}", m_Cookie);
             try
             {
                 ExHelper eh = new ExHelper(m_Cookie, m_Log);
@@ -349,7 +349,7 @@ namespace FenteTra
             }
             catch (Exception ex)
             {
-                m_Log.Log(LogLevel.eError, "EXCEPTION: QuitEventHandler Cookie :{0} Error :{1}", m_Cookie, ex.ToString());
+                m_Log.Log(LogLevel.ERROR, "EXCEPTION: QuitEventHandler Cookie :{0} Error :{1}", m_Cookie, ex.ToString());
             }
         }
 

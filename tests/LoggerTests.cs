@@ -16,7 +16,7 @@ namespace Tests
             Console.SetError(err);
             try
             {
-                new Logger().Log(LogLevel.eError, "{0} of {1} in {2}", 1, 2, "queue");
+                new Logger().Log(LogLevel.ERROR, "{0} of {1} in {2}", 1, 2, "queue");
             }
             finally
             {
