@@ -18,7 +18,7 @@ namespace ExLogger
 
     public sealed class Logger
     {
-        private Exclaimer.FreeThreadedUIHelper uihelper = null;
+        private FreeThreadedUIHelper uihelper = null;
 
         public Logger()
         {
@@ -70,7 +70,7 @@ namespace ExLogger
         {
             if (uihelper != null)
             {
-                ((IUIHelper)uihelper).LogLine((int)LogLevelToLong(ll), line);
+                uihelper.LogLine((int)LogLevelToLong(ll), line);
             }
         }
 

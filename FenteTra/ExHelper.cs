@@ -36,7 +36,7 @@ namespace FenteTra
           
             using (IStreamAdaptor comStreamTarget = new IStreamAdaptor((System.Runtime.InteropServices.ComTypes.IStream)stream))
             {
-                using (Stream mailItemStream = mailItem.GetMimeReadStream() as Stream)
+                using (Stream mailItemStream = mailItem.GetMimeReadStream())
                 {
                     comStreamTarget.SetLength(mailItemStream.Length);
                     StreamSourceToTarget(mailItemStream, comStreamTarget);
@@ -53,7 +53,7 @@ namespace FenteTra
 
             using (IStreamAdaptor comStreamSource = new IStreamAdaptor((System.Runtime.InteropServices.ComTypes.IStream)stream))
             {
-                using (Stream mailItemStream = mailItem.GetMimeWriteStream() as Stream)
+                using (Stream mailItemStream = mailItem.GetMimeWriteStream())
                 {
                     StreamSourceToTarget(comStreamSource, mailItemStream );
                 }
@@ -69,7 +69,7 @@ namespace FenteTra
             int bytesRead = 0;
             do
             {
-                bytesRead = stmSource.Read(buffer, 0, 4096);                                
+                bytesRead = stmSource.Read(buffer, 0, buffer.Length);                                
                 stmTarget.Write(buffer, 0, bytesRead);
             } while (bytesRead != 0);
 
@@ -138,7 +138,7 @@ namespace FenteTra
 
                     if (colRecips.ContainsKey(addr.ToString().ToLower()))
                     {
-                        mailItem.Recipients[mailItem.Recipients.Count - 1].RequestedReports = (DsnTypeRequested)(colRecips[addr.ToString().ToLower()]);
+                        mailItem.Recipients[mailItem.Recipients.Count - 1].RequestedReports = colRecips[addr.ToString().ToLower()];
                     }
 
                 }
@@ -185,14 +185,13 @@ namespace FenteTra
             try
             {
                 ArrayList entries = GetCustomPropertiesFromAdaptor(adaptor);
-                MimePart rootPart = mailItem.Message.RootPart;
-                HeaderList headerList = rootPart.Headers;
+                HeaderList headerList = mailItem.Message.RootPart.Headers;
                 int iCount = entries.Count;
 
                 for (int i = 0; i < iCount; i++)
                 {
                     TextHeader header = new TextHeader(custHeaderName, entries[i] as string);
-                    mailItem.Message.RootPart.Headers.AppendChild(header);
+                    headerList.AppendChild(header);
                 }
             }
             catch (Exception ex)

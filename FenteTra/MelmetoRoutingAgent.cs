@@ -62,7 +62,7 @@ namespace FenteTra
 
                 if (wrapper.MessageAborted() == 1)
                 {
-                    (oParms.Source as QueuedMessageEventSource).Delete();
+                    oParms.Source.Delete();
                     logger.Log(LogLevel.TRACE, "Message aborted by MelmetoSubmittedHandler() Cookie :{0}", oParms.Cookie);
                 }
                 else
@@ -175,9 +175,8 @@ namespace FenteTra
 
         void MelmetoSubmittedHandler(SubmittedMessageEventSource source, QueuedMessageEventArgs eventArg) 
         {
-            WaitCallback OnSubmitted = new WaitCallback(MelmetoSubmittedHandler_Async);
             m_Adaptor.CountQueuedMessage(1);
-            ThreadPool.QueueUserWorkItem(OnSubmitted, new AsyncSubmittedObject(source, eventArg, base.GetAgentAsyncContext(), m_Cookie));
+            ThreadPool.QueueUserWorkItem(MelmetoSubmittedHandler_Async, new AsyncSubmittedObject(source, eventArg, base.GetAgentAsyncContext(), m_Cookie));
         }
 
         public class AsyncRoutedObject 
@@ -232,8 +231,7 @@ namespace FenteTra
 
                 foreach (EnvelopeRecipient e in oParms.Args.MailItem.Recipients)
                 {
-                    string dbg = "Envelope Recipient: " + e.Address.ToString();
-                    logger.Log(LogLevel.TRANSACTION, dbg );
+                    logger.Log(LogLevel.TRANSACTION, "Envelope Recipient: " + e.Address.ToString());
                 }            
 
                 helper.CustomProperties_MailItemToAdaptor(oParms.Args.MailItem, wrapper);
@@ -254,10 +252,8 @@ namespace FenteTra
 
                 if (wrapper.MessageAborted() == 1)
                 {
-                    (oParms.Source as QueuedMessageEventSource).Delete();
-                    StringBuilder dbgSB = new StringBuilder();
-                    dbgSB.AppendFormat("Message aborted by MelmetoRoutingHandler() Cookie :{0}", oParms.Cookie);
-                    logger.Log(LogLevel.TRACE, dbgSB.ToString());
+                    oParms.Source.Delete();
+                    logger.Log(LogLevel.TRACE, "Message aborted by MelmetoRoutingHandler() Cookie :{0}", oParms.Cookie);
                 }
                 else
                 {                    
@@ -287,9 +283,8 @@ namespace FenteTra
 
         void MelmetoRoutingHandler(RoutedMessageEventSource source, QueuedMessageEventArgs eventArg)
         {
-            WaitCallback OnSubmitted = new WaitCallback(MelmetoRoutingHandler_Async);
             m_Adaptor.CountQueuedMessage(1);
-            ThreadPool.QueueUserWorkItem(OnSubmitted, new AsyncRoutedObject(source, eventArg, base.GetAgentAsyncContext(), m_Cookie));
+            ThreadPool.QueueUserWorkItem(MelmetoRoutingHandler_Async, new AsyncRoutedObject(source, eventArg, base.GetAgentAsyncContext(), m_Cookie));
         }
 
      
@@ -338,7 +333,7 @@ namespace FenteTra
 
                     adaptor.PrepResultsItemForSubmission(i);
 
-                    using (Stream tempFileAdaptor = (new FileStream(tempFile, FileMode.Append, FileAccess.Write)))
+                    using (Stream tempFileStream = new FileStream(tempFile, FileMode.Append, FileAccess.Write))
                     {
 
                         object comStream = adaptor.GetResultsItemStream(i);
@@ -347,12 +342,12 @@ namespace FenteTra
                         {
                             do
                             {
-                                bytesRead = comStreamAdaptor.Read(buffer, 0, 4096);
-                                tempFileAdaptor.Write(buffer, 0, bytesRead);
+                                bytesRead = comStreamAdaptor.Read(buffer, 0, buffer.Length);
+                                tempFileStream.Write(buffer, 0, bytesRead);
                             } while (0 != bytesRead);
 
-                            tempFileAdaptor.Flush();
-                            tempFileAdaptor.Close();
+                            tempFileStream.Flush();
+                            tempFileStream.Close();
                         }
 
                         if (System.Runtime.InteropServices.Marshal.IsComObject(comStream))
@@ -375,10 +370,8 @@ namespace FenteTra
         {
             if (args.Name.Contains("Melmeto"))
             {
-                string installpath = "";
-                installpath = Utilities.GetMelmetoInstallDirectory();
-                string asmname = args.Name.Split(',')[0] + ".dll";
-                return Assembly.LoadFrom(Path.Combine(installpath, asmname));
+                string installpath = Utilities.GetMelmetoInstallDirectory();
+                return Assembly.LoadFrom(Path.Combine(installpath, args.Name.Split(',')[0] + ".dll"));
             }
 
             // ---- cant find assembly

@@ -334,8 +334,6 @@ namespace FenteTra
             m_Log.Log(LogLevel.TRACE, "MelmetoSmtpAgent.QuitEventHandler Cookie :{0}", m_Cookie);
             try
             {
-                ExHelper eh = new ExHelper(m_Cookie, m_Log);
-
                 string cmd = "quit ";
                 m_Adaptor.SetProtocolISICCData("Command", cmd);
 
