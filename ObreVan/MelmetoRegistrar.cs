@@ -125,8 +125,7 @@ namespace ObreVan
                 CommandParameter param = new CommandParameter("Identity", @"MelmetoSmtpAgent");
                 command.Parameters.Add(param);
 
-                bool confirm = false;
-                CommandParameter param1 = new CommandParameter("Confirm", confirm);
+                CommandParameter param1 = new CommandParameter("Confirm", false);
                 command.Parameters.Add(param1);
 
                 RunCommand(command);
@@ -237,8 +236,7 @@ namespace ObreVan
                 CommandParameter param = new CommandParameter("Identity", @"MelmetoRoutingAgent");
                 command.Parameters.Add(param);
 
-                bool confirm = false;
-                CommandParameter param1 = new CommandParameter("Confirm", confirm);
+                CommandParameter param1 = new CommandParameter("Confirm", false);
                 command.Parameters.Add(param1);
 
                 RunCommand(command);
@@ -517,9 +515,7 @@ namespace ObreVan
             CommandParameter param = new CommandParameter("Identity", agent);
             command.Parameters.Add(param);
 
-            Collection<PSObject> results = RunCommand(command);
-
-            return results;
+            return RunCommand(command);
         }
 
         // Utility: Create a runspace and add the MS cmdlets we need
@@ -543,8 +539,7 @@ namespace ObreVan
             Pipeline pipeline = runspace.CreatePipeline();
             pipeline.Commands.Add(cmnd);
 
-            Collection<PSObject> results = pipeline.Invoke();
-            return results;
+            return pipeline.Invoke();
         }
 
         protected Collection<PSObject> RunCommand(Collection<Command> cmnds)
@@ -558,15 +553,13 @@ namespace ObreVan
                 pipeline.Commands.Add(cmnd);
             }
 
-            Collection<PSObject> results = pipeline.Invoke();
-            return results;
+            return pipeline.Invoke();
         }
 
         // Utility: Get the installation directory
         protected string GetInstallDirectory()
         {
-            string dir = RegistryInstallDirectory();
-            return dir;
+            return RegistryInstallDirectory();
         }
 
         protected string RegistryInstallDirectory()
@@ -631,8 +624,7 @@ namespace ObreVan
 
         private static string ExchangeBinDirectory()
         {
-            String dir = ExchangeDirectory() + @"\bin\";
-            return dir;
+            return ExchangeDirectory() + @"\bin\";
         }
 
         // Utility to make sure that the extra exchange dlls are loaded from the proper location
